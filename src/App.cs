@@ -34,6 +34,7 @@ namespace AlbeRia {
    Directory.CreateDirectory(dataDir);
    ConfigPath = Path.Combine(dataDir, "launcher-config.json");
    LoadConfig();
+   BaseUrl=Environment.GetEnvironmentVariable("ALBERIA_BASE_URL")??BaseUrl;
    // Unattended install: the exit code is 0 only if the run left LastError empty, so a failure
    // must be recorded in LastError to be seen by the caller.
    if(args.Length > 0 && args[0] == "--install") { Installer.Run(BaseUrl, true); Environment.ExitCode = string.IsNullOrEmpty(LastError)?0:1; return; }
@@ -41,6 +42,9 @@ namespace AlbeRia {
    // nothing here saves it. The loop keeps the process alive until the game exits; if no game
    // process was started it returns at once.
    if(args.Length > 0 && args[0] == "--launch") { if(args.Length>1) Nick = args[1]; LaunchRunner.Run(true); while(GameProc!=null && !GameProc.HasExited) System.Threading.Thread.Sleep(1000); Environment.ExitCode=string.IsNullOrEmpty(LastError)?0:1; return; }
+   // A second launcher, or one restarted by a self-update before the old one let the port go,
+   // runs without the web API rather than not at all.
+   try { new HttpServer(Port).Start(); } catch(Exception ex) { Log("HttpServer not started: "+ex.Message); }
    Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.Run(new LauncherForm());
   }
   /// <summary>
@@ -183,7 +187,7 @@ namespace AlbeRia {
   /// <summary>
   /// Wraps the path in quotes so spaces do not split it into several arguments.
   /// </summary>
-  static string Quote(string value) { return "\""+value.Replace("\"","\\\"")+"\""; }
+  internal static string Quote(string value) { return "\""+value.Replace("\"","\\\"")+"\""; }
   void RefreshStatus() {
    bool running=App.GameProc!=null && !App.GameProc.HasExited;
    status.Text=string.IsNullOrEmpty(App.Stage)?"СИСТЕМА ГОТОВА":App.Stage.ToUpperInvariant(); details.Text=App.LastError;

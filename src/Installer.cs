@@ -96,7 +96,7 @@ namespace AlbeRia
             File.Move(tmp, path);
         }
 
-        static string Sha1Hex(string path)
+        internal static string Sha1Hex(string path)
         {
             using(var fs = File.OpenRead(path))
             {
