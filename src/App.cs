@@ -42,9 +42,9 @@ namespace AlbeRia {
    // nothing here saves it. The loop keeps the process alive until the game exits; if no game
    // process was started it returns at once.
    if(args.Length > 0 && args[0] == "--launch") { if(args.Length>1) Nick = args[1]; LaunchRunner.Run(true); while(GameProc!=null && !GameProc.HasExited) System.Threading.Thread.Sleep(1000); Environment.ExitCode=string.IsNullOrEmpty(LastError)?0:1; return; }
-   // A second launcher, or one restarted by a self-update before the old one let the port go,
-   // runs without the web API rather than not at all.
-   try { new HttpServer(Port).Start(); } catch(Exception ex) { Log("HttpServer not started: "+ex.Message); }
+   // A launcher restarted by a self-update may start before the old one lets the port go, so the
+   // bind is tried for ten seconds off the UI thread; a second launcher runs without the web API.
+   new System.Threading.Thread(delegate(){ for(int i=1;;i++){ try { new HttpServer(Port).Start(); return; } catch(Exception ex) { if(i==20){ Log("HttpServer not started: "+ex.Message); return; } System.Threading.Thread.Sleep(500); } } }){IsBackground=true}.Start();
    Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.Run(new LauncherForm());
   }
   /// <summary>
