@@ -39,6 +39,23 @@ public class WindowAndApiTests
     }
 
     [Fact]
+    public void ModsFolderButtonCreatesTheFolderAndOpensIt()
+    {
+        string typed = Path.Combine(Fixture.Reset(), "typed dir");
+        using (var form = new LauncherForm())
+        using (var closeMessage = new Timer { Interval = 300 })
+        {
+            form.Show();
+            All(form).OfType<TextBox>().Single(c => c.Text == App.InstallDir).Text = typed;
+            closeMessage.Tick += delegate { foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) open.Close(); };
+            closeMessage.Start();
+            All(form).OfType<ForgeButton>().Single(c => c.Text == "ПАПКА МОДОВ").PerformClick();
+        }
+        Assert.Equal(typed, App.InstallDir);
+        Assert.True(Directory.Exists(Fixture.Installed(".minecraft/mods")));
+    }
+
+    [Fact]
     public void LogWindowShowsTheGamesLinesOnceAtATime()
     {
         GameConsoleForm.Reset();
