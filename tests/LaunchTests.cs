@@ -52,7 +52,6 @@ public class LaunchTests
         var start = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AlbeRia-Agent.exe"), args) { UseShellExecute = false };
         start.EnvironmentVariables["ALBERIA_BASE_URL"] = App.BaseUrl;
         start.EnvironmentVariables["XDG_DATA_HOME"] = dir;
-        start.EnvironmentVariables["LOCALAPPDATA"] = dir;
         using (var agent = Process.Start(start))
         {
             agent.WaitForExit();
