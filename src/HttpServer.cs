@@ -10,8 +10,10 @@ namespace AlbeRia
     class HttpServer
     {
         TcpListener _listener;
+        string _origin;
         public HttpServer(int port)
         {
+            _origin = "http://127.0.0.1:" + port;
             _listener = new TcpListener(IPAddress.Loopback, port);
             _listener.Start();
         }
@@ -48,6 +50,13 @@ namespace AlbeRia
                 {
                     int eol = head.IndexOf("\r\n", clPos);
                     int.TryParse(head.Substring(clPos + 15, eol - clPos - 15).Trim(), out clen);
+                }
+                int orPos = head.ToLower().IndexOf("\r\norigin:");
+                if (orPos >= 0 && head.Substring(orPos + 9, head.IndexOf("\r\n", orPos + 2) - orPos - 9).Trim() != _origin)
+                {
+                    byte[] refused = Encoding.ASCII.GetBytes("HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                    ns.Write(refused, 0, refused.Length);
+                    return;
                 }
                 int sep = head.IndexOf("\r\n\r\n");
                 if (sep >= 0 && clen > 0 && read < sep + 4 + clen)
@@ -164,7 +173,7 @@ namespace AlbeRia
             string hdr = "HTTP/1.1 200 OK\r\n" +
                          "Content-Type: " + ctype + "\r\n" +
                          "Content-Length: " + rb.Length + "\r\n" +
-                         "Access-Control-Allow-Origin: *\r\n" +
+                         "Access-Control-Allow-Origin: " + _origin + "\r\n" +
                          "Access-Control-Allow-Methods: GET, POST, OPTIONS\r\n" +
                          "Access-Control-Allow-Headers: Content-Type\r\n" +
                          "Cache-Control: no-store\r\n" +

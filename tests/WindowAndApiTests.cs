@@ -92,6 +92,12 @@ public class WindowAndApiTests
         Assert.Equal("Алекс", App.Nick);
         Assert.Equal(8192, App.RamMB);
         Assert.Equal("/games/atc", App.InstallDir);
+        web.Headers["Origin"] = "http://some-site.example";
+        Assert.Throws<WebException>(() => web.UploadString(url + "/api/settings", "{\"nick\":\"Mallory\"}"));
+        App.LoadConfig();
+        Assert.Equal("Алекс", App.Nick);
+        web.Headers["Origin"] = url;
+        Assert.Equal("{\"ok\":true}", web.UploadString(url + "/api/settings", "{\"nick\":\"Alex\"}"));
         Assert.StartsWith("{\"error\":", web.UploadString(url + "/api/settings", "{\"nick\""));
         Assert.Equal("404", web.DownloadString(url + "/nope"));
     }
