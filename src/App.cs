@@ -126,9 +126,9 @@ namespace AlbeRia {
    // The Downloading flag is set on the UI thread before the worker starts, so a second click
    // inside the 300 ms refresh gap cannot start a second install.
    install.Click += delegate { if(ApplySettings() && !App.Downloading) { App.Downloading=true; new System.Threading.Thread(delegate(){ Installer.Run(App.BaseUrl,true); }){IsBackground=true}.Start(); } };
-   // Unlike install, no flag is set here; a repeat click is blocked only once the timer disables
-   // the button after GameProc appears or Downloading turns on.
-   launch.Click += delegate { if(ApplySettings()) new System.Threading.Thread(delegate(){ LaunchRunner.Run(join.Checked); }){IsBackground=true}.Start(); };
+   // As for install, the flag is set before the worker starts and LaunchRunner keeps it until the
+   // game process exists, so a repeat click before the timer disables the button starts no second game.
+   launch.Click += delegate { if(ApplySettings() && !App.Downloading && (App.GameProc==null || App.GameProc.HasExited)) { App.Downloading=true; new System.Threading.Thread(delegate(){ LaunchRunner.Run(join.Checked); }){IsBackground=true}.Start(); } };
    Controls.Add(install); Controls.Add(launch);
    Resize += delegate { LayoutUi(); };
    LayoutUi();

@@ -11,6 +11,7 @@ namespace AlbeRia
     {
         TcpListener _listener;
         string _origin;
+        readonly object _gate = new object();
         public HttpServer(int port)
         {
             _origin = "http://127.0.0.1:" + port;
@@ -116,7 +117,7 @@ namespace AlbeRia
                     if (d.ContainsKey("path") && d["path"] != null) App.InstallDir = (string)d["path"];
                     if (d.ContainsKey("nick") && d["nick"] != null) App.Nick = (string)d["nick"];
                     App.SaveConfig();
-                    if (!App.Downloading)
+                    lock (_gate) if (!App.Downloading)
                     {
                         App.Downloading = true;
                         var t = new Thread(delegate(){ Installer.Run(App.BaseUrl, true); });
@@ -134,11 +135,15 @@ namespace AlbeRia
                     if (d.ContainsKey("path") && d["path"] != null) App.InstallDir = (string)d["path"];
                     bool join = d.ContainsKey("join") && (bool)d["join"];
                     App.SaveConfig();
-                    App.Log("launch thread starting, join=" + join + " installDir=" + App.InstallDir);
-                    var t = new Thread(delegate(){ LaunchRunner.Run(join); });
-                    t.IsBackground = true;
-                    t.Start();
-                    App.Log("launch thread started, tid=" + t.ManagedThreadId);
+                    lock (_gate) if (!App.Downloading && (App.GameProc == null || App.GameProc.HasExited))
+                    {
+                        App.Downloading = true;
+                        App.Log("launch thread starting, join=" + join + " installDir=" + App.InstallDir);
+                        var t = new Thread(delegate(){ LaunchRunner.Run(join); });
+                        t.IsBackground = true;
+                        t.Start();
+                        App.Log("launch thread started, tid=" + t.ManagedThreadId);
+                    }
                     resp = "{\"ok\":true}";
                 }
                 else if (path == "/")

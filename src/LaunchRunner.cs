@@ -23,7 +23,7 @@ namespace AlbeRia
                 App.Downloading = true;
                 Installer.Run(App.BaseUrl);
                 if (!string.IsNullOrEmpty(App.LastError)) return;
-                App.Stage = "Запуск игры";
+                App.Downloading = true; App.Stage = "Запуск игры";
                 string game = Path.Combine(App.InstallDir, ".minecraft");
                 var child = ReadVersion(game, VersionId);
                 string baseId = (string)child["inheritsFrom"];
@@ -81,7 +81,7 @@ namespace AlbeRia
                 p.BeginOutputReadLine();
                 p.BeginErrorReadLine();
                 App.GameProc = p;
-                App.Stage = "Игра запущена";
+                App.Downloading = false; App.Stage = "Игра запущена";
             }
             catch (Exception ex)
             {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using AlbeRia;
 using Xunit;
@@ -53,6 +54,24 @@ public class WindowAndApiTests
         }
         Assert.Equal(typed, App.InstallDir);
         Assert.True(Directory.Exists(Fixture.Installed(".minecraft/mods")));
+    }
+
+    [Fact]
+    public void PlayClickedTwiceStartsOneGame()
+    {
+        string dir = Fixture.Reset();
+        Fixture.HostPack(dir);
+        Installer.Run(App.BaseUrl, true);
+        using (var form = new LauncherForm())
+        {
+            form.Show();
+            var play = All(form).OfType<ForgeButton>().Single(c => c.Text == "ИГРАТЬ");
+            play.PerformClick();
+            play.PerformClick();
+            for (int i = 0; i < 100 && App.GameProc == null; i++) System.Threading.Thread.Sleep(50);
+            System.Threading.Thread.Sleep(1000);
+        }
+        Assert.Single(Regex.Matches(File.ReadAllText(Path.Combine(dir, "debug.log")), "Launching javaw").Cast<Match>());
     }
 
     [Fact]
