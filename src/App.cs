@@ -12,7 +12,7 @@ namespace AlbeRia {
  internal static class App {
   public const int Port = 21890;
   public const string LauncherVersion = "1.4.2";
-  public static string BaseUrl = "http://launcher-host.example";
+  public static string BaseUrl = "https://launcher-host.example";
   public static string AgentDir, ConfigPath, InstallDir = "";
   public static int RamMB = 6144;
   public static string Nick = "";
