@@ -153,7 +153,7 @@ namespace AlbeRia
                     if (File.Exists(pageFile))
                     {
                         resp = File.ReadAllText(pageFile, Encoding.UTF8)
-                                   .Replace("PORT", 21890.ToString());
+                                   .Replace("PORT", App.Port.ToString());
                     }
                     else
                     {
