@@ -68,7 +68,7 @@ namespace AlbeRia {
   /// "installed" only checks that the loader's version file exists, so a partly downloaded install
   /// with that file counts as installed.
   /// </summary>
-  public static string StatusJson(){ bool i=File.Exists(Path.Combine(InstallDir, ".minecraft", "versions", "neoforge-21.1.244", "neoforge-21.1.244.json")); return "{\"online\":true,\"installed\":"+B(i)+",\"downloading\":"+B(Downloading)+",\"stage\":"+Json.Str(Stage)+",\"done\":"+Done+",\"total\":"+Total+",\"error\":"+Json.Str(LastError)+",\"launching\":"+B(GameProc!=null && !GameProc.HasExited)+",\"path\":"+Json.Str(InstallDir)+",\"ram\":"+RamMB+",\"nick\":"+Json.Str(Nick)+"}"; }
+  public static string StatusJson(){ bool installed=File.Exists(Path.Combine(InstallDir, ".minecraft", "versions", "neoforge-21.1.244", "neoforge-21.1.244.json")); return "{\"online\":true,\"installed\":"+B(installed)+",\"downloading\":"+B(Downloading)+",\"stage\":"+Json.Str(Stage)+",\"done\":"+Done+",\"total\":"+Total+",\"error\":"+Json.Str(LastError)+",\"launching\":"+B(GameProc!=null && !GameProc.HasExited)+",\"path\":"+Json.Str(InstallDir)+",\"ram\":"+RamMB+",\"nick\":"+Json.Str(Nick)+"}"; }
   static string B(bool v){return v?"true":"false";}
  }
  internal sealed class LauncherForm : Form {
